@@ -140,7 +140,6 @@ internal static class PrintPaper
 /// <param name="Width">The size in points, across.</param>
 /// <param name="Height">The size in points, down.</param>
 /// <param name="Names">What papers of this size are called by printers, spelled out and in IPP's short names.</param>
-internal sealed record PrintPaperSize(string Key, string Title, double Width, double Height, params string[] Names);
 
 /// <summary>
 /// A printer, the papers it offers and its default paper size and margin in points.

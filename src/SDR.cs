@@ -369,21 +369,6 @@ namespace Allelin
         More,
     }
 
-    internal enum StandardItem
-    {
-        ToolStyles,
-        HotColours,
-        Subjects,
-        Statuses,
-        Scale,
-        MeasureFormats,
-        Author,
-        Headers,
-        Stamps,
-        Legends,
-        ToolSets,
-    }
-
     internal enum StripKey
     {
         Left,

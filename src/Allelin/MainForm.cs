@@ -56,8 +56,6 @@ internal sealed partial class MainForm : Form
     private ToolStripMenuItem _addBookmarkMenuItem;
     private ToolStripMenuItem _bookmarksFromLabelsMenuItem;
     private ToolStripMenuItem _bookmarkMarkupMenuItem;
-    internal const string ResourceHost = "allelin-res.local";
-    internal const string DocumentHost = "allelin-doc.local";
     internal const string ResourceBase = "https://allelin-res.local/";
     internal const string DocumentBase = "https://allelin-doc.local/";
     internal const string SameOriginDocuments = "doc/";

@@ -368,7 +368,7 @@ namespace Allelin
             // Explorer caches per-document-type icons; without this a changed
             // icon would keep showing the old one until a sign-out.
             if (iconChanged)
-                SHChangeNotify(ShcneAssocChanged, 0, nint.Zero, nint.Zero);
+                SHChangeNotify(ShcneAssocChanged, 0, IntPtr.Zero, IntPtr.Zero);
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ internal sealed class EditSkin : FieldWindow
     private void Frame()
     {
         if (_box?.IsHandleCreated ?? false)
-            FieldSkin.SetWindowPos(_box.Handle, nint.Zero, 0, 0, 0, 0,
+            FieldSkin.SetWindowPos(_box.Handle, IntPtr.Zero, 0, 0, 0, 0,
                 FieldSkin.SwpFrameChanged | FieldSkin.SwpNoActivate | FieldSkin.SwpNoZOrder | FieldSkin.SwpNoMove | FieldSkin.SwpNoSize);
     }
 
@@ -55,7 +55,7 @@ internal sealed class EditSkin : FieldWindow
     protected override void Repaint()
     {
         if (_box?.IsHandleCreated ?? false)
-            FieldSkin.RedrawWindow(_box.Handle, nint.Zero, nint.Zero,
+            FieldSkin.RedrawWindow(_box.Handle, IntPtr.Zero, IntPtr.Zero,
                 FieldSkin.RdwFrame | FieldSkin.RdwUpdateNow | FieldSkin.RdwInvalidate);
     }
 
@@ -130,7 +130,7 @@ internal sealed class EditSkin : FieldWindow
         if (_box.Multiline && _box.ScrollBars is ScrollBars.Vertical or ScrollBars.Both)
             bounds.Width += SystemInformation.VerticalScrollBarWidth;
         var dc = FieldSkin.GetWindowDC(hwnd);
-        if (dc == nint.Zero) return;
+        if (dc == IntPtr.Zero) return;
         try
         {
             using var g = Graphics.FromHdc(dc);

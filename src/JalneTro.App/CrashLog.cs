@@ -279,7 +279,7 @@ public static class CrashLog
             int at = (int)(all.Length - cap / 2);
             while (at < all.Length && all[at] != '\n') at++;
             while (at < all.Length && all[at] == '\n') at++;
-            File.WriteAllBytes(file, all[at..]);
+            File.WriteAllBytes(file, all.AsSpan(at).ToArray());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

@@ -13,44 +13,14 @@ namespace Allelin;
 
 internal sealed partial class MainForm : Form
 {
-    internal const string DocumentBase = "https://allelin-doc.local/";
 
-    private readonly DocumentStore _docs;
-    private string? _docId;
-    private bool _ready;
 
-    private readonly WebView2 _webView;
-    private string? _path;
-    private (FormBorderStyle, FormWindowState)? _preFullScreen;
-    private IReadOnlyList<string> _selection = Array.Empty<string>();
 
     /// <summary>True when a text layer is being edited on a sheet, so the typing keys must not
     /// be taken away as drawing-board shortcuts.</summary>
-    private bool _pageEditing;
 
-    private ToolStripMenuItem _showSpacesMenuItem = null!;
-    private ToolStripMenuItem _paletteMenuItem = null!;
-    private ToolStripMenuItem _aboutMenuItem = null!;
-    private readonly Dictionary<string, ToolStripMenuItem> _toolMenuItems = new();
-    private readonly List<ToolStripItem> _documentItems = new();   // need an open drawing
-    private readonly List<(ToolStripItem Item, string Function)> _pageFeatureItems = new();   // need a drawing-view function
-    private readonly List<ToolStripItem> _selectionItems = new();  // need a drawing selected
-    private readonly List<(ToolStripItem Item, Command Command)> _editionItems = new();   // grey out without a licence
-    private Control? _keyboardFrom;   // the drawing view's control, while a menu holds the keyboard
-    private ToolStripMenuItem? _ocrItem;
-    private ToolStripMenuItem? _ocrShowItem;
-    private bool _ocrOverlay;
-    private bool _ocrRunning;
-    private bool _ocrAutoHooked;
-    private static IOcrEngine? _ocrEngine;
-    private readonly OptionsPanel _optionsPanel;
-    private int _pageIndex;
-    private ToolStripButton _undoButton = null!;
-    private ToolStripButton _redoButton = null!;
-    private readonly Dictionary<string, ToolStripButton> _toolButtons = new();
 
     private string DisplayName => Label.Document(_path);
-    private int PageTotal => Page.CountFrom(_optionsPanel.PageCountReport, "document_page_count");
 
     private void TakeMenuKeyboard(MenuStrip menu)
     {
@@ -298,9 +268,6 @@ internal sealed partial class MainForm : Form
     private static bool AltGrDown()
         => (GetKeyState(0xA5 /* VK_RMENU */) & 0x8000) != 0 || (GetAsyncKeyState(0xA5) & 0x8000) != 0;
 
-    [DllImport("user32.dll")] private static extern nint GetFocus();
-    [DllImport("user32.dll")] private static extern short GetKeyState(int key);
-    [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int key);
 
     /// <summary>The control (in this process) with keyboard focus; WebView2's own window counts,
     /// though WinForms doesn't know it.</summary>

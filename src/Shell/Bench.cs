@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Microsoft.Web.WebView2.Core;
+using Timer = System.Threading.Timer;
 
 namespace Allelin
 {

@@ -1,6 +1,5 @@
 namespace Allelin;
 
-using DL = Draw.Layout;
 
 /// <summary>
 /// Ribbon rows: the Measure Look combo with its text, offset and radius-text fields, the

@@ -1,6 +1,5 @@
 namespace Allelin;
 
-using DL = Draw.Layout;
 using System.Globalization;
 using System.Text.Json.Nodes;
 

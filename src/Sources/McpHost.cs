@@ -1,8 +1,6 @@
 namespace Allelin;
 
 using System.Text.Json.Nodes;
-using Draw;
-using Mcp;
 
 /// <summary>
 /// MCP inside the editor window: the window adapter an assistant's tools act through,

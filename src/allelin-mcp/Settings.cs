@@ -12,11 +12,11 @@ internal interface IMcpSettings
     bool NoticeShown { get; set; }
     string AuthorName { get; }
     /// Whether changes are collected in a draft. No by default.
-    bool ChangesToDraft => false;
+    bool ChangesToDraft { get; }
     /// What the tools will draw in. Empty by default.
-    JsonObject ToolStyles() => new();
+    JsonObject ToolStyles();
     /// Quick-pick styles for the tools, in the order they are offered, empty by default.
-    JsonArray ToolPresets() => new();
+    JsonArray ToolPresets();
 }
 
 internal static class McpSettingsRules

@@ -256,8 +256,8 @@ internal sealed class Updater : IDisposable
             {
                 throw new IOException("The download is unexpectedly large.");
             }
-            await using var source = await response.Content.ReadAsStreamAsync(stall.Token);
-            await using var target = File.Create(zip);
+            using var source = await response.Content.ReadAsStreamAsync(stall.Token);
+            using var target = File.Create(zip);
             var buffer = new byte[80 * 1024];
             long received = 0;
             int read;

@@ -8,9 +8,6 @@ namespace Allelin;
 /// <param name="Replace">Whether a bookmark naming a whole sheet gets renamed instead.</param>
 /// <param name="Range">The page range to read, or "" for the whole PDF.</param>
 /// <param name="PickAgain">Whether to go back and read a different set of sheets.</param>
-internal sealed record TitleBlockChoice(
-	IReadOnlyList<TitleBlockRow> Rows, LabelFormat Format,
-	bool MakeLabels, bool MakeBookmarks, bool Replace, string Range, bool PickAgain);
 
 /// <summary>
 /// Sheet labels made from the title block: each sheet's number and title, which can be edited,

@@ -40,7 +40,7 @@ internal sealed class BookmarkTreeView : TreeView
         if (m.Msg is WM_VSCROLL or WM_MOUSEWHEEL) Scrolled?.Invoke();
     }
 
-    public void ScrollLines(bool up) => SendMessage(Handle, WM_VSCROLL, up ? 0 : 1, nint.Zero);
+    public void ScrollLines(bool up) => SendMessage(Handle, WM_VSCROLL, up ? 0 : 1, IntPtr.Zero);
 
     [DllImport("user32.dll")] private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 }

@@ -281,13 +281,13 @@ internal sealed class MarkupListBox : ListBox
     /// </summary>
     public int Caret
     {
-        get => IsHandleCreated ? (int)SendMessage(Handle, LbGetCaretIndex, nint.Zero, nint.Zero) : -1;
+        get => IsHandleCreated ? (int)SendMessage(Handle, LbGetCaretIndex, IntPtr.Zero, IntPtr.Zero) : -1;
         set
         {
             if (!IsHandleCreated || value < 0 || value >= Items.Count) return;
             // Anchor and cursor together: this moves one row and selects nothing.
-            SendMessage(Handle, LbSetAnchorIndex, value, nint.Zero);
-            SendMessage(Handle, LbSetCaretIndex, value, nint.Zero);
+            SendMessage(Handle, LbSetAnchorIndex, value, IntPtr.Zero);
+            SendMessage(Handle, LbSetCaretIndex, value, IntPtr.Zero);
         }
     }
 
@@ -342,7 +342,7 @@ internal sealed class MarkupListBox : ListBox
         // With shift only the cursor moves, so the anchor stays and the
         // selection extends.
         if (modifiers == 0) Caret = target;
-        else SendMessage(Handle, LbSetCaretIndex, target, nint.Zero);
+        else SendMessage(Handle, LbSetCaretIndex, target, IntPtr.Zero);
         return true;
     }
 

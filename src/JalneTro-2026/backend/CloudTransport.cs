@@ -170,8 +170,8 @@ internal sealed class CloudTransport
         long done = 0;
         try
         {
-            await using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-            await using (var file = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+            using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var file = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
             {
                 var buffer = new byte[81920];
                 progress?.Report(new CloudProgress(0, total));
@@ -224,9 +224,9 @@ internal sealed class FileSliceContent : HttpContent
     protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
         => await SerializeToStreamAsync(stream, context, CancellationToken.None).ConfigureAwait(false);
 
-    protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken ct)
+    protected async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken ct)
     {
-        await using var file = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
+        using var file = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
         file.Seek(_offset, SeekOrigin.Begin);
         var buffer = new byte[81920];
         var left = _length;

@@ -226,7 +226,7 @@ static class DigitalSign
         }
         if (bytes[1] < 0x80)
         {
-            return bytes[..System.Math.Min(bytes.Length, 2 + bytes[1])];
+            return bytes.AsSpan(0, System.Math.Min(bytes.Length, 2 + bytes[1])).ToArray();
         }
         var n = bytes[1] & 0x7F;
         if (n < 1 || n > 4 || bytes.Length < 2 + n)
@@ -238,7 +238,7 @@ static class DigitalSign
         {
             len = (len << 8) | bytes[2 + i];
         }
-        return bytes[..(int)System.Math.Min(bytes.Length, 2 + n + len)];
+        return bytes.AsSpan(0, (int)System.Math.Min(bytes.Length, 2 + n + len)).ToArray();
     }
 
     /// <summary>The bytes of a PDF hex string; anything but hex digits is skipped.</summary>
