@@ -13,12 +13,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Windows.Data.Pdf;
-using Windows.Graphics.Imaging;
-using Windows.Storage;
-using Windows.Storage.FileProperties;
-using Windows.Storage.Search;
-using Windows.Storage.Streams;
 
 namespace Allelin;
 

@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Windows.Data.Pdf;
-using Windows.Storage.Streams;
 
 namespace Allelin;
 
