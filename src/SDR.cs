@@ -113,7 +113,7 @@ namespace Allelin
         Selected,
     }
 
-    internal static class Product
+    internal static class Brand
     {
         public const string Name = "Allelin PDF";
     }
