@@ -15,7 +15,7 @@ internal sealed class SwatchStrip : Control
     /// parent to lay out again.</summary>
     public void Reload()
     {
-        var next = Theme.Hot;
+        IReadOnlyList<(string name, string stroke)> next = Theme.Hot;
 
         // A same-count palette with equal entries needs no re-layout and no Invalidate.
         if (next.Count == items_.Count &&
