@@ -57,7 +57,7 @@ internal static class A11y
     /// (AccessibleNames, by the form's class and the field that holds each control).</summary>
     public static void Apply(Form form)
     {
-        foreach (var entry in NamesFor(form.GetType().Name))
+        foreach (var entry in AccessibleNames.For(form.GetType().Name))
             if (FieldOf(form, entry.Field) is { } control)
                 Name(control, entry.Name, entry.Description);
     }
@@ -292,12 +292,6 @@ internal static class A11y
         }
         return control?.GetType().Name ?? "nothing";
     }
-
-    // The names table's rows for a window. The table is reached by its name, so that this
-    // class does not wait on the table to build; without the table there are no rows.
-    private static IEnumerable<NameEntry> NamesFor(string owner) =>
-        typeof(A11y).Assembly.GetType("Allelin.AccessibleNames")?.GetMethod("For", [typeof(string)])
-            ?.Invoke(null, [owner]) as IEnumerable<NameEntry> ?? [];
 
     // The control a form holds in a field of this name, in its own class or a base class.
     private static Control? FieldOf(Form form, string name)
