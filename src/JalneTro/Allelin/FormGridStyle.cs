@@ -44,26 +44,26 @@ internal sealed class FormGridStyle
 
     public string Name { get; private init; } = "";
     /// <summary>The width of the caption column.</summary>
-    public double LabelWidth { get; private init; }
+    public int LabelWidth { get; private init; }
     /// <summary>The space between a caption and its field.</summary>
-    public double Gutter { get; private init; }
+    public int Gutter { get; private init; }
     /// <summary>The height of a text box, combo box or spin box.</summary>
-    public double FieldHeight { get; private init; }
+    public int FieldHeight { get; private init; }
     /// <summary>The space between two rows of fields.</summary>
-    public double RowSpacing { get; private init; }
-    public double ButtonHeight { get; private init; }
+    public int RowSpacing { get; private init; }
+    public int ButtonHeight { get; private init; }
     /// <summary>The space between two buttons of a row.</summary>
-    public double ButtonSpacing { get; private init; }
+    public int ButtonSpacing { get; private init; }
     /// <summary>The height of a row of a list or table.</summary>
-    public double TableRowHeight { get; private init; }
+    public int TableRowHeight { get; private init; }
     /// <summary>The space on either side of a table cell's text.</summary>
-    public double CellInset { get; private init; }
+    public int CellInset { get; private init; }
     /// <summary>The space between the edge of the form and its content.</summary>
-    public double MarginLeft { get; private init; }
+    public int MarginLeft { get; private init; }
     /// <summary>The space between a heading and the text under it.</summary>
-    public double CaptionSpacing { get; private init; }
+    public int CaptionSpacing { get; private init; }
     /// <summary>The space between two sections.</summary>
-    public double SectionSpacing { get; private init; }
+    public int SectionSpacing { get; private init; }
 
     /// <summary>The grid's measures on one line, as <c>--qa-grid</c> prints them.</summary>
     public string QaDescription => string.Create(CultureInfo.InvariantCulture,

@@ -57,9 +57,8 @@ internal sealed class PillHost : System.Windows.Forms.Panel
             (int)System.Math.Round(FormGridStyle.Pane.FieldHeight * scale));
     }
 
-    protected override void OnDpiChangedAfterParent(System.EventArgs e)
+    protected void OnDpiChangedAfterParent(System.EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         PerformLayout();
     }
 

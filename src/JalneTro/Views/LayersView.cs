@@ -509,9 +509,8 @@ sealed class LayersView : UserControl
         Render();
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         if (!_built) return;
         _rowsKey = "";
         Render();

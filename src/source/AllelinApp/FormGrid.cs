@@ -155,7 +155,7 @@ internal sealed class SpinSkin : FieldWindow
         if (Field.IsHandleCreated && Field.Height != target)
             FieldSkin.SetWindowPos(
                 Field.Handle, IntPtr.Zero, 0, 0, Field.Width, target,
-                FieldSkin.NOMOVE | FieldSkin.NOZORDER | FieldSkin.NOACTIVATE);
+                FieldSkin.SwpNoMove | FieldSkin.SwpNoZOrder | FieldSkin.SwpNoActivate);
     }
 
     protected override void Hooked() => Pin();
@@ -318,9 +318,8 @@ internal sealed class ColourPill : Button
         Fit();
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         Fit();
     }
 

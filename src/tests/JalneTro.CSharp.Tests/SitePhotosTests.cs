@@ -56,7 +56,7 @@ public class SitePhotosTests
             ] }
             """));
         var row = Assert.Single(list.Photos);
-        Assert.Equal("media/a.jpg", row.Refname);
+        Assert.Equal("media/a.jpg", row.Ref);
         Assert.False(row.Missing);
     }
 
