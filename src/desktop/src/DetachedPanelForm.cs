@@ -60,7 +60,7 @@ internal sealed class DetachedPanelForm : SlimPanelForm
 
     // Where a drag would dock the panel, as the main window measures it; none while the main
     // window is gone or hidden.
-    protected override (PanelDrop Drop, Rectangle Rect) DropAt(Point screen)
+    protected override (PanelDrop Drop, Rectangle Target) DropAt(Point screen)
     {
         var main = _owner;
         if (main is null || main.IsDisposed || !main.Visible) return (PanelDrop.None, Rectangle.Empty);
