@@ -512,7 +512,7 @@ internal sealed class ToolPalette : SlimPanelForm
 internal sealed class ClickThroughStrip : ToolStrip
 {
     private const int WmMouseActivate = 0x0021;
-    private const int MaActivate = 1, MaActivateAndEat = 2;
+    private static readonly IntPtr MaActivate = (IntPtr)1, MaActivateAndEat = (IntPtr)2;
 
     protected override void WndProc(ref Message m)
     {
