@@ -12,7 +12,7 @@ namespace Allelin;
 /// notes themselves where the build carries none (the site's release notes), opens in the browser.
 /// One window for the whole app: choosing the item again brings the open one forward.
 /// </summary>
-internal sealed class WhatsNewWindow : Form
+internal sealed class WhatsNewWindow : SheetForm
 {
     private static WhatsNewWindow? _shared;
 
@@ -63,7 +63,6 @@ internal sealed class WhatsNewWindow : Form
         Controls.Add(_view);
         Load += async (_, _) =>
         {
-            CaptionTheme.Apply(this);
             try
             {
                 var environment = await CoreWebView2Environment.CreateAsync();

@@ -5,7 +5,7 @@ namespace Allelin;
 /// tells two builds of one version apart. One window for the whole app: choosing the item again brings
 /// the open one forward.
 /// </summary>
-internal sealed class AboutForm : Form
+internal sealed class AboutForm : SheetForm
 {
     private static AboutForm? _shared;
 
@@ -76,11 +76,6 @@ internal sealed class AboutForm : Form
         CancelButton = _close;
 
         _close.Click += (_, _) => Close();
-        Load += (_, _) =>
-        {
-            Chrome.Style(this, Chrome.Canvas);
-            CaptionTheme.Apply(this);
-        };
         FormClosed += (_, _) => _name.Font.Dispose();
     }
 }
