@@ -210,7 +210,7 @@ internal sealed class RecentGrid : Control
                 OpenItem?.Invoke(_items[_focus]);
             }
         }
-        else if (e.KeyData is Keys.Apps or Keys.F10 | Keys.Shift)
+        else if (e.KeyData is Keys.Apps or (Keys.F10 | Keys.Shift))
         {
             if (_focus >= 0)
             {
@@ -403,7 +403,7 @@ internal sealed class RecentGrid : Control
         if (_thumbs.TryGetValue(i, out var thumb) && thumb.Width > 0 && thumb.Height > 0)
         {
             var inner = RectangleF.Inflate(well, -(float)(10 * S), -(float)(8 * S));
-            var (tx, ty, tw, th) = FilmstripLayout.FitPixels((int)inner.Width, (int)inner.Height, thumb.Width, thumb.Height, fit: true);
+            var (tx, ty, tw, th) = FilmstripLayout.FitPixels((int)inner.Width, (int)inner.Height, thumb.Width, thumb.Height, upscale: true);
             var t = new Rectangle((int)inner.X + tx, (int)inner.Y + ty, tw, th);
             ChromeShadows.Draw(g, t, 0.5f, Chrome.Alpha(Color.Black, dark ? 0.5 : 0.14), 3 * S, S);
             g.FillRectangle(Brushes.White, t);
