@@ -792,6 +792,24 @@ internal sealed class Filmstrip : Control
         (keyData & Keys.KeyCode) is Keys.Left or Keys.Right or Keys.Up or Keys.Down or Keys.Home or Keys.End or Keys.Escape
         || base.IsInputKey(keyData);
 
+    // Ctrl+Plus and Ctrl+Minus size the thumbnails while the strip has the keyboard, before the
+    // window's zoom keys take them; where the command keys don't come here first (Mono), the
+    // key itself does.
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        var step = SizeStepFor(keyData);
+        if (step == 0) return base.ProcessCmdKey(ref msg, keyData);
+        SizeStep?.Invoke(step);
+        return true;
+    }
+
+    private static int SizeStepFor(Keys keyData) => (keyData & ~Keys.Shift) switch
+    {
+        Keys.Control | Keys.Oemplus or Keys.Control | Keys.Add => 1,
+        Keys.Control | Keys.OemMinus or Keys.Control | Keys.Subtract => -1,
+        _ => 0,
+    };
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
@@ -802,9 +820,9 @@ internal sealed class Filmstrip : Control
             e.Handled = true;
             return;
         }
-        if (e.Control && !e.Alt && e.KeyCode is Keys.Oemplus or Keys.Add or Keys.OemMinus or Keys.Subtract)
+        if (SizeStepFor(e.KeyData) is not 0 and var step)
         {
-            SizeStep?.Invoke(e.KeyCode is Keys.Oemplus or Keys.Add ? 1 : -1);
+            SizeStep?.Invoke(step);
             e.Handled = e.SuppressKeyPress = true;
             return;
         }
