@@ -81,6 +81,7 @@ namespace Allelin
         Ellipse,
         Text,
         Image,
+        Stamp,
     }
 
     internal enum PrintColour
