@@ -283,7 +283,7 @@ internal sealed partial class MainForm
                     break;
                 case "stencilNote":
                     var stencilNote = Stencils.ParseNote(message);
-                    BeginInvoke(() => Notes.Act(stencilNote));
+                    BeginInvoke(() => ShowStencilNote(stencilNote));
                     break;
                 case "page": OnPageShown(PageMessage.Page(message)); break;
                 case "siteItemAt":
