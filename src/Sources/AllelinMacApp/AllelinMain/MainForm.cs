@@ -30,7 +30,7 @@ namespace Allelin
             {
                 Title = "Export Markups",
                 Filter = "Bluebeam Markups (*.bax)|*.bax|Allelin PDF Markups (*.json)|*.json",
-                FilterIndex = choice.Format == MarkupFormat.Bluebeam ? 1 : 2,
+                FilterIndex = choice.Format == MarkupFormat.Bax ? 1 : 2,
                 FileName = MarkupExchange.SaveName(_path, choice.Format),
                 InitialDirectory = Path.GetDirectoryName(_path),
                 OverwritePrompt = true,
@@ -65,7 +65,7 @@ namespace Allelin
             _copyError = null;
             if (failure == null)
             {
-                Telemetry.Capture("export_completed", new Dictionary<string, object> { { "export_kind", format == MarkupFormat.Bluebeam ? "bluebeam" : "markups_json" }, { "file_count", 1 } });
+                Telemetry.Capture("export_completed", new Dictionary<string, object> { { "export_kind", format == MarkupFormat.Bax ? "bluebeam" : "markups_json" }, { "file_count", 1 } });
             }
             if (!IsDisposed && failure != null)
             {
