@@ -205,15 +205,15 @@ internal sealed class DocumentModel
     private void Take(JsonObject o, bool whole)
     {
         Rev = Whole(o["rev"]);
-        Loading = o["loading"] is JsonObject loading
-            ? (Math.Max(0, (int)Math.Min(Whole(loading["done"]) ?? 0, int.MaxValue)),
-               Math.Max(0, (int)Math.Min(Whole(loading["total"]) ?? 0, int.MaxValue)))
-            : null;
+        Loading = o["loading"] is JsonObject loading ? (Count(loading["done"]), Count(loading["total"])) : null;
         if (whole)
             foreach (var markup in (o["markups"] as JsonArray ?? []).OfType<JsonObject>())
                 Add(markup);
         if (whole || o.ContainsKey("pages"))
-            _pages = o["pages"] as JsonArray is { } pages ? Detach(o, "pages", pages) : [];
+        {
+            _pages = o["pages"] as JsonArray ?? [];
+            o.Remove("pages"); // the sheets are the model's own now, free to be handed on
+        }
         if (whole || o.ContainsKey("columns"))
             Columns = CustomColumns.Parse(o["columns"]);
         if (o["labels"] is JsonArray labels)
@@ -223,18 +223,14 @@ internal sealed class DocumentModel
                     page["label"] = label;
     }
 
-    private static JsonArray Detach(JsonObject o, string key, JsonArray value)
-    {
-        o.Remove(key);
-        return value;
-    }
-
     private void Add(JsonObject markup)
     {
         _markups.Add(markup);
         var id = Markup.Id(markup);
         if (id.Length > 0 && !_byId.ContainsKey(id)) _byId[id] = markup;
     }
+
+    private static int Count(JsonNode? node) => (int)Math.Max(0, Math.Min(Whole(node) ?? 0, int.MaxValue));
 
     // A whole number; null when absent, not a number or not whole.
     private static long? Whole(JsonNode? node)
