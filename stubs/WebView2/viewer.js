@@ -47,7 +47,7 @@
       return r.arrayBuffer();
     }).then(function (bytes) {
       var info = pdfInfo(__shell.latin1(bytes));
-      doc = { url: url, bytes: bytes, count: info.count };
+      doc = { url: url, bytes: bytes, count: info.count, width: info.width, height: info.height };
       __shell.show(name, info.count);
       post({ type: 'page', index: 0, count: info.count, width: info.width, height: info.height });
     });
@@ -67,10 +67,11 @@
   allelin.exportFlattened = exporter('flattened');
   allelin.exportSummary = exporter('summary');
 
+  // No revision: the page keeps no history of changes, so the shell always reads the whole model.
   allelin.getModel = function () {
     var pages = [];
-    for (var i = 0; doc && i < doc.count; i++) pages.push({ index: i });
-    return JSON.stringify({ rev: 0, markups: [], pages: pages, labels: [], columns: [] });
+    for (var i = 0; doc && i < doc.count; i++) pages.push({ index: i, width: doc.width, height: doc.height });
+    return JSON.stringify({ markups: [], pages: pages, labels: [], columns: [] });
   };
 
   allelin.savePlan = function () { return { signed: false, mode: 'incremental', reasons: [] }; };
