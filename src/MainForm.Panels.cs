@@ -104,8 +104,8 @@ internal sealed partial class MainForm : Form
             _rightSplit.FixedPanel = first ? FixedPanel.Panel1 : FixedPanel.Panel2;
             _inspectorSectionSlide.Dispose();
             _listSectionSlide.Dispose();
-            _inspectorSectionSlide = new PanelSlide(_rightSplit, inspector: first);
-            _listSectionSlide = new PanelSlide(_rightSplit, inspector: !first);
+            _inspectorSectionSlide = new PanelSlide(_rightSplit, collapsePanel1: first);
+            _listSectionSlide = new PanelSlide(_rightSplit, collapsePanel1: !first);
         }
         finally { _movingPanels = wasMoving; }
         ApplyColumnSections();
