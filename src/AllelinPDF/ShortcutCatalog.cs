@@ -153,3 +153,22 @@ internal static class KeyText
     public static string Spoken(string keys) => string.Join(" or ", keys.Split(" / ")
         .Select(one => string.Join("-", Parts(one.Trim()).Select(p => SpokenNames.TryGetValue(p, out var s) ? s : p))));
 }
+
+// The one way the catalog's titles and the menus' items are compared: the words alone.
+internal static class ShortcutCatalog
+{
+    // A title without its access-key marks (a lone '&' goes, a doubled one stands for one '&'), its trailing
+    // ellipsis and its surrounding spaces: "Save &As…" and the catalog's "Save As…" both read "Save As".
+    public static string CleanTitle(string title)
+    {
+        var words = new System.Text.StringBuilder(title.Length);
+        for (int i = 0; i < title.Length; i++)
+        {
+            if (title[i] != '&') words.Append(title[i]);
+            else if (i + 1 < title.Length && title[i + 1] == '&') words.Append(title[++i]);
+        }
+        var clean = words.ToString().Trim();
+        if (clean.EndsWith("...", StringComparison.Ordinal)) clean = clean[..^3];
+        return clean.TrimEnd('…').TrimEnd();
+    }
+}

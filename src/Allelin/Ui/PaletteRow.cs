@@ -10,5 +10,5 @@ internal readonly record struct PaletteRow(PaletteKind Kind, int Count, PaletteE
 
     public string Caption =>
         PaletteText.KindTitle(Kind).ToUpperInvariant() +
-        (Kind == PaletteKind.Command ? "" : "  ·  " + Count.ToString(CultureInfo.InvariantCulture));
+        (Kind == PaletteKind.Menu ? "" : "  ·  " + Count.ToString(CultureInfo.InvariantCulture));
 }
