@@ -18,4 +18,14 @@ public class FuzzyTests
         Assert.True(words.score > scattered.score);
         Assert.Equal([0, 1], words.hits);
     }
+
+    [Fact]
+    public void A_leading_sign_limits_the_search_to_its_kinds()
+    {
+        var tools = PaletteQuery.Parse("@Red Cloud");
+        Assert.Equal("redcloud", tools.Query);
+        Assert.Equal([PaletteKind.Tool, PaletteKind.Stamp], tools.Kinds!.OrderBy(k => k));
+        Assert.Equal([PaletteKind.Sheet], PaletteQuery.Parse(">A-101").Kinds!);
+        Assert.Null(PaletteQuery.Parse("Save As").Kinds);
+    }
 }
