@@ -24,6 +24,9 @@ internal static class Markup
     /// <summary>The sheet the markup is on, from 0.</summary>
     public static int Page(JsonObject m) => Number(m["page"]) is { } n ? (int)Math.Max(0, Math.Min(n, int.MaxValue)) : 0;
 
+    /// <summary>The scale the markup measures at: its own, where the page gave it one, else its sheet's.</summary>
+    public static Scale ScaleOf(JsonObject m, DocumentModel model) => Scale.FromJson(m["scale"], model.ScaleFor(Page(m)));
+
     public static string Subject(JsonObject m) => Text(m, "subject");
 
     public static string Contents(JsonObject m) => Text(m, "contents");

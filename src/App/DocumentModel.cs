@@ -120,6 +120,12 @@ internal sealed class DocumentModel
     /// <summary>Whether the sheet measures at the default scale, having no scale of its own.</summary>
     public bool UsesDefaultScale(int index) => PageInfo(index)?["scale"] is not JsonObject;
 
+    /// <summary>The sheet's own scale, with <paramref name="fallback"/> where it has none or leaves a field out.</summary>
+    public Scale ScaleOrDefault(int index, Scale fallback) => Scale.FromJson(PageInfo(index)?["scale"], fallback);
+
+    /// <summary>The sheet's own scale, or where it has none the first default, 1/8" = 1'-0" shown to the 1/16.</summary>
+    public Scale ScaleFor(int index) => ScaleOrDefault(index, Measure.Presets[2].ToScale(16));
+
     /// <summary>The sheet's scale and its scale regions as JSON (<c>{ scale, viewports }</c>, each
     /// when the sheet has it), so two readings compare as text.</summary>
     public string ScalesJson(int index)

@@ -1,5 +1,5 @@
 // Replaces members of numbers, strings, times and tasks that came after .NET Framework 4.8
-// (double.IsFinite, string.Create with a format provider, string.Replace with a comparison,
+// (double.IsFinite, double.Parse of a span, string.Create with a format provider, string.Replace with a comparison,
 // Environment.TickCount64, DateTime/DateTimeOffset.UnixEpoch, Array.MaxLength,
 // GC.GetGCMemoryInfo, Task.IsCompletedSuccessfully) and that Polyfill does not give.
 using System.Globalization;
@@ -13,6 +13,9 @@ public static class ValueMembers
     {
         /// <summary>Whether the value is neither infinite nor NaN.</summary>
         public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+
+        /// <summary>The number the characters spell, read as the style and format say.</summary>
+        public static double Parse(ReadOnlySpan<char> s, NumberStyles style, IFormatProvider? provider) => double.Parse(s.ToString(), style, provider);
     }
 
     extension(string)

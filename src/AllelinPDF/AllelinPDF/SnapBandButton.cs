@@ -19,8 +19,8 @@ internal sealed class SnapBandButton : ToolStripButton
         DisplayStyle = ToolStripItemDisplayStyle.None;
         AutoSize = false;
         AutoToolTip = false;
-        ToolTipText = AccessibleDescription = "Snap (Ctrl+Alt+N): what drawing snaps to; hold Ctrl to draw free";
-        AccessibleName = "Snap";
+        ToolTipText = AccessibleDescription = SnapModel.BandSourcesTooltip;
+        AccessibleName = SnapModel.AccessibleName;
         AccessibleRole = AccessibleRole.ButtonMenu;
         Margin = new(2, 0, 0, 0);
     }
