@@ -26,4 +26,26 @@ public class ShortcutTests
         Assert.Equal("Tool keys", pen.Group);
         Assert.Equal("P", pen.DefaultKey?.Display);
     }
+
+    [Fact]
+    public void An_override_replaces_the_default_unless_the_command_is_fixed_or_the_key_is_the_default()
+    {
+        var catalog = KeyCatalog.Parse("""
+            { "commands": [
+                { "id": "file.save", "menu": "File", "title": "Save", "mac": "cmd+s", "win": "ctrl+s" },
+                { "id": "edit.undo", "menu": "Edit", "title": "Undo", "mac": "cmd+z", "win": "ctrl+z", "fixed": true } ],
+              "retired": { "file.store": "file.save" } }
+            """);
+        var save = catalog.Command("file.save")!;
+        var undo = catalog.Command("edit.undo")!;
+        var map = new Dictionary<string, string> { ["file.save"] = "ctrl+alt+s", ["edit.undo"] = "ctrl+u" };
+
+        Assert.Equal("Ctrl+Alt+S", catalog.Effective(save, map)?.Display);
+        Assert.Equal("Ctrl+Z", catalog.Effective(undo, map)?.Display);
+        Assert.Equal("Ctrl+S", catalog.Effective(save, new Dictionary<string, string>())?.Display);
+        // Kept: a real remap, carried from a retired id. Dropped: a fixed command, a remap to the default, an unknown id.
+        Assert.Equal(new Dictionary<string, string> { ["file.save"] = "ctrl+alt+s" },
+            catalog.Clean(new Dictionary<string, string> { ["file.store"] = "ctrl+alt+s", ["edit.undo"] = "ctrl+u", ["nope"] = "f5" }));
+        Assert.Empty(catalog.Clean(new Dictionary<string, string> { ["file.save"] = "ctrl+s" }));
+    }
 }

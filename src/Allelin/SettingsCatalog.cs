@@ -65,7 +65,7 @@ internal static class SettingsCatalog
         All.Where(e => (e.Platforms & platform) != 0 && (cloud || !e.Cloud));
 
     public static IEnumerable<SettingEntry> Shown =>
-        For(OperatingSystem.IsWindows() ? SettingPlatforms.Windows : SettingPlatforms.MacOS,
+        For(OperatingSystem.IsWindows() ? SettingPlatforms.Windows : SettingPlatforms.Linux,
             CloudFeature.Shown);
 
     /// <summary>Finds an entry by id, wherever it lives — every settings window sees
