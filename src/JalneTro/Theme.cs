@@ -84,14 +84,8 @@ internal static class Theme
     }
 
     /// <summary>A "#RRGGBB" colour's channels, or <c>null</c> where the text is no such colour.</summary>
-    public static (byte R, byte G, byte B)? Rgb(string? hex)
-    {
-        var text = hex?.Trim();
-        if (text is not { Length: 7 } || text[0] != '#' || !text.Skip(1).All(Uri.IsHexDigit))
-            return null;
-        var n = int.Parse(text.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-        return ((byte)(n >> 16), (byte)(n >> 8), (byte)n);
-    }
+    public static (byte R, byte G, byte B)? Rgb(string? hex) =>
+        Styles.Rgb(hex?.Trim()) is var (r, g, b) ? ((byte)r, (byte)g, (byte)b) : null;
 
     /// <summary>A text colour toned down the way the palette's muted text is: part of the way
     /// toward the canvas.</summary>
