@@ -65,8 +65,7 @@ internal sealed class ShortcutsOverlay : Control
     }
 
     /// <summary>An item's words without its mnemonic and its trailing ellipsis.</summary>
-    private static string TitleOf(ToolStripItem item) =>
-        (item.Text ?? "").Replace("&", "", StringComparison.Ordinal).TrimEnd('…').Trim();
+    private static string TitleOf(ToolStripItem item) => ShortcutCatalog.CleanTitle(item.Text ?? "");
 
     /// <summary>The key as the item's menu shows it: the text it was given, else its accelerator.</summary>
     private static string KeysOf(ToolStripMenuItem item)
